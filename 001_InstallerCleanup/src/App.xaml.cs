@@ -14,6 +14,7 @@ namespace InstallerCleanup
 	using System.Xml;
 	using Microsoft.Win32;
 	using NetFwTypeLib;
+	using UninstallFeedback;
 
 	internal static class Program
 	{
