@@ -20,12 +20,14 @@ namespace InstallerCleanup.Tests
 		public const string CommonRoot = "/usr/share/Fenrorex";
 		public const string CommonDir = CommonRoot + "/MailWasher";
 		public const string TrialFile = "/ftm31.dat";
+		public const string AllUsersShortcut = "/etc/xdg/autostart/MailWasherPro.lnk";
+		public const string UserShortcut = "/MailWasherPro.lnk";
 
 		public static readonly string Exe = typeof(Sandbox).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "InstallerCleanupExe").Value;
 
 		public readonly string Root = Directory.CreateTempSubdirectory("installercleanup").FullName;
 		public readonly Dictionary<string, string> Environment = new Dictionary<string, string>();
-		private readonly List<string> shared = new List<string> { TrialFile };
+		private readonly List<string> shared = new List<string> { TrialFile, AllUsersShortcut, UserShortcut };
 		private readonly bool madeCommonRoot = !Directory.Exists(CommonRoot);
 
 		public Sandbox()
@@ -36,6 +38,8 @@ namespace InstallerCleanup.Tests
 		}
 
 		public string UserDir => Path.Combine(Root, ".config", "Fenrorex", "MailWasher");
+
+		public string PinnedDir => Path.Combine(Root, ".config", "Microsoft", "Internet Explorer", "Quick Launch", "User Pinned", "TaskBar");
 
 		/// <summary>Writes a file; one outside the temp folder is removed again by Dispose.</summary>
 		public string Write(string path, string text)
