@@ -1081,7 +1081,7 @@ namespace InstallerCleanup
 				{
 					foreach (string dat in dats)
 					{
-						int lastSlash = dat.LastIndexOf('\\', dat.Length - 1);
+						int lastSlash = dat.LastIndexOf(Path.DirectorySeparatorChar, dat.Length - 1);
 						if (lastSlash > -1 && cacheFiles.Contains(dat.Substring(lastSlash + 1).ToLower()))
 						{
 							File.Delete(dat);
