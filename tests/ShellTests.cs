@@ -9,11 +9,14 @@ namespace InstallerCleanup.Tests
 	{
 		private static string[] Names(string folder) => Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n).ToArray();
 
-		private static string[] MakeLogsAndPins(Sandbox box)
+		private static void MakeLogsAndPins(Sandbox box)
 		{
 			box.Write(Path.Combine(box.UserDir, "logs", "today.log"), "log");
 			box.Write(Path.Combine(box.UserDir, "mwpstart.dat"), "crash");
-			return new[] { "MailWasher.lnk", "MailWasherPro.lnk", "Other.lnk" }.Select(n => box.Write(Path.Combine(box.PinnedDir, n), "link")).ToArray();
+			foreach (var name in new[] { "MailWasher.lnk", "MailWasherPro.lnk", "Other.lnk" })
+			{
+				box.Write(Path.Combine(box.PinnedDir, name), "link");
+			}
 		}
 
 		[Fact]
