@@ -12,28 +12,40 @@
 #include <unistd.h>
 
 #define CSIDL_COMMON_STARTUP 0x18
+#define CSIDL_COMMON_DESKTOPDIRECTORY 0x19
 #define MAX_PATH 260
 #define SE_ERR_FNF 2
 #define SE_ERR_ACCESSDENIED 5
 #define SE_ERR_NOASSOC 31
 #define DONE 42
 
-/* The all-users autostart folder stands for the common startup folder. */
+/* The all-users autostart folder stands for the common startup folder, and the desktop that new users
+ * are given for the common desktop. */
 static const char common_startup[] = "/etc/xdg/autostart";
+static const char common_desktop[] = "/etc/skel/Desktop";
 
 /* SHGetSpecialFolderPath, CharSet.Unicode: the path goes into a UTF-16 buffer of MAX_PATH characters. */
 int SHGetSpecialFolderPath(void *hwnd, uint16_t *path, int folder, int create)
 {
+	const char *local;
 	size_t i;
 
-	if (folder != CSIDL_COMMON_STARTUP)
+	if (folder == CSIDL_COMMON_STARTUP)
+	{
+		local = common_startup;
+	}
+	else if (folder == CSIDL_COMMON_DESKTOPDIRECTORY)
+	{
+		local = common_desktop;
+	}
+	else
 	{
 		return 0;
 	}
 
-	for (i = 0; i < sizeof(common_startup) && i < MAX_PATH; i++)
+	for (i = 0; i <= strlen(local) && i < MAX_PATH; i++)
 	{
-		path[i] = (uint16_t)common_startup[i];
+		path[i] = (uint16_t)local[i];
 	}
 
 	return 1;

@@ -20,6 +20,7 @@ namespace InstallerCleanup.Tests
 				box.Write(Path.Combine(box.UserDir, "GeneralSettings.xml"), "<GeneralSettings><Updates><CheckFrequency>7</CheckFrequency><DownloadPath>/downloads</DownloadPath></Updates></GeneralSettings>");
 				var updater = box.Write(Path.Combine(Sandbox.CommonDir, "updater.ini"), "[General]\nCheckFrequency=1\nDownloadsFolder=C:\\old\nServer=updates\n");
 				var accounts = box.Write(Path.Combine(box.UserDir, "Accounts.xml"), "<AccountList><Account DownloadReadEmails=\"false\"><IncomingServer Type=\"IMAP\" /></Account><Account DownloadReadEmails=\"false\"><IncomingServer Type=\"POP3\" /></Account></AccountList>");
+				var serviceArgs = box.FakeProgram("sc");
 
 				box.Run("-i");
 
@@ -32,6 +33,7 @@ namespace InstallerCleanup.Tests
 				Assert.Equal("7.12.41", parts[0]);
 				DateTime.Parse(parts[1], CultureInfo.InvariantCulture);
 				Assert.Equal("Install completed successfully", File.ReadAllLines(Path.Combine(box.UserDir, "installer.log")).Last());
+				Assert.Equal(new[] { "config", "WPFFontCache_v0400", "start=", "auto" }, Sandbox.WaitForLines(serviceArgs, 50));
 			}
 		}
 
@@ -66,7 +68,9 @@ namespace InstallerCleanup.Tests
 
 				box.Run("-i");
 
-				Assert.Equal("Install completed successfully", File.ReadAllLines(Path.Combine(custom, "Bob", "installer.log")).Last());
+				var log = File.ReadAllLines(Path.Combine(custom, "Bob", "installer.log"));
+				Assert.Equal("Install completed successfully", log.Last());
+				Assert.DoesNotContain("Setting MailWasher custom data directory security permissions for users", log);
 				Assert.False(File.Exists(Path.Combine(box.UserDir, "installer.log")));
 				Assert.Equal("Bob", File.ReadAllText(redirect).Trim());
 			}

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
@@ -52,6 +53,27 @@ namespace InstallerCleanup.Tests
 			}
 
 			return path;
+		}
+
+		/// <summary>Puts a program of this name first on PATH; it writes its arguments, a line each, to the file given back.</summary>
+		public string FakeProgram(string name)
+		{
+			var written = Path.Combine(Root, name + ".args");
+			var program = Write(Path.Combine(Root, "bin", name), "#!/bin/sh\nprintf '%s\\n' \"$@\" > " + written + ".part && mv " + written + ".part " + written + "\n");
+			File.SetUnixFileMode(program, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+			Environment["PATH"] = Path.GetDirectoryName(program) + ":" + System.Environment.GetEnvironmentVariable("PATH");
+			return written;
+		}
+
+		/// <summary>The lines of a file that a started program writes, once it is there, or null after the given tenths of a second.</summary>
+		public static string[] WaitForLines(string file, int tenths)
+		{
+			for (var i = 0; i < tenths && !File.Exists(file); i++)
+			{
+				Thread.Sleep(100);
+			}
+
+			return File.Exists(file) ? File.ReadAllLines(file) : null;
 		}
 
 		public Process Start(params string[] args)

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Xunit;
 
 namespace InstallerCleanup.Tests
@@ -20,7 +19,7 @@ namespace InstallerCleanup.Tests
 		}
 
 		[Fact]
-		public void PreUninstallStoresWhichStartupShortcutsExistAndRemovesLogs()
+		public void PreUninstallStoresWhichShortcutsExistAndRemovesLogs()
 		{
 			using (var box = new Sandbox())
 			{
@@ -29,7 +28,7 @@ namespace InstallerCleanup.Tests
 
 				box.Run("-pu");
 
-				Assert.Equal(new[] { "startup=False", "desktop=True" }, File.ReadAllLines(Path.Combine(box.UserDir, "InstallerOptions")));
+				Assert.Equal(new[] { "startup=False", "desktop=False" }, File.ReadAllLines(Path.Combine(box.UserDir, "InstallerOptions")));
 				Assert.False(Directory.Exists(Path.Combine(box.UserDir, "logs")));
 				Assert.False(File.Exists(Path.Combine(box.UserDir, "mwpstart.dat")));
 			}
@@ -83,20 +82,12 @@ namespace InstallerCleanup.Tests
 					box.Write(Path.Combine(app, "MailWasherPro.exe"), "exe");
 				}
 
-				var started = Path.Combine(box.Root, "started");
-				var explorer = box.Write(Path.Combine(box.Root, "bin", "explorer.exe"), "#!/bin/sh\nprintf '%s\\n' \"$1\" > " + started + ".part && mv " + started + ".part " + started + "\n");
-				File.SetUnixFileMode(explorer, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-				box.Environment["PATH"] = Path.GetDirectoryName(explorer) + ":" + System.Environment.GetEnvironmentVariable("PATH");
+				var started = box.FakeProgram("explorer.exe");
 				box.SetValue(false, @"SOFTWARE\Fenrorex\MailWasherPro", "Path", app);
 
 				box.Run("-rmw");
 
-				for (var i = 0; i < (exeThere ? 50 : 5) && !File.Exists(started); i++)
-				{
-					Thread.Sleep(100);
-				}
-
-				Assert.Equal(exeThere ? new[] { Path.Combine(app, "MailWasherPro.exe") } : null, File.Exists(started) ? File.ReadAllLines(started) : null);
+				Assert.Equal(exeThere ? new[] { Path.Combine(app, "MailWasherPro.exe") } : null, Sandbox.WaitForLines(started, exeThere ? 50 : 5));
 			}
 		}
 	}

@@ -147,7 +147,7 @@ namespace InstallerCleanup
 
 				if (masterKey != null)
 				{
-					var path = masterKey.GetValue("Path").ToString();
+					var path = masterKey.GetValue("Path", string.Empty).ToString();
 					if (path != string.Empty)
 					{
 						if (path[path.Length - 1] != '\\')
@@ -465,7 +465,7 @@ namespace InstallerCleanup
 									string itemText = verb.Name;
 
 									// remove the "&" char
-									if (itemText.IndexOf("&") > 0)
+									if (itemText.IndexOf("&") > -1)
 									{
 										itemText = itemText.Remove(itemText.IndexOf("&"), 1);
 									}
@@ -728,7 +728,7 @@ namespace InstallerCleanup
 					logWritter.WriteLine("Setting presentation font cache to start automatically with windows");
 
 					// If the presentation font cache is disabled the MailWasher app is started very slowly. We start it whit windows to fix this bug.
-					ProcessStartInfo info = new ProcessStartInfo("sc", "config WPFFontCache_v0400 start=auto");
+					ProcessStartInfo info = new ProcessStartInfo("sc", "config WPFFontCache_v0400 start= auto");
 					info.ErrorDialog = false;
 					info.WindowStyle = ProcessWindowStyle.Hidden;
 
@@ -776,7 +776,8 @@ namespace InstallerCleanup
 					System.Windows.Forms.MessageBox.Show("Common app directory doesn't exist yet, please try reinstalling.");
 				}
 
-				// 2. Give Users full rights over the custom user data folder
+				// 2. Give Users full rights over the custom user data folder, when the install creates it.
+				// All users may write the path file, so a folder that already exists keeps its own rights.
 				if (File.Exists(customUserDirectoryFile) == true)
 				{
 					try
@@ -787,7 +788,7 @@ namespace InstallerCleanup
 							mwpCustomUserAppDataDirectory = strRdr.ReadLine();
 						}
 
-						if (mwpCustomUserAppDataDirectory != null)
+						if (mwpCustomUserAppDataDirectory != null && !Directory.Exists(mwpCustomUserAppDataDirectory))
 						{
 							if (!Directory.Exists(mwpCustomUserAppDataDirectory))
 							{
@@ -1011,12 +1012,15 @@ namespace InstallerCleanup
 			StringBuilder startupPath = new StringBuilder(260);
 			SHGetSpecialFolderPath(IntPtr.Zero, startupPath, CSIDL_COMMON_STARTUP, false);
 			var allUsersShortcut = startupPath.ToString() + Path.DirectorySeparatorChar + ShortcutName;
+			StringBuilder desktopPath = new StringBuilder(260);
+			SHGetSpecialFolderPath(IntPtr.Zero, desktopPath, CSIDL_COMMON_DESKTOPDIRECTORY, false);
+			var desktopShortcut = desktopPath.ToString() + Path.DirectorySeparatorChar + ShortcutName;
 
 			// Save install options
 			using (StreamWriter wr = new StreamWriter(installOptionsFile))
 			{
 				wr.WriteLine("startup=" + File.Exists(shortcut).ToString());
-				wr.WriteLine("desktop=" + File.Exists(allUsersShortcut).ToString());
+				wr.WriteLine("desktop=" + File.Exists(desktopShortcut).ToString());
 			}
 
 			RemoveLogsAndCrashFile();
@@ -1247,7 +1251,7 @@ namespace InstallerCleanup
 			try
 			{
 				RegistryKey embeddedOptionsLm = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Internet Explorer\\Main\\FeatureControl\\FEATURE_BROWSER_EMULATION\\", true);
-				RegistryKey embeddedOptionsCu = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Internet Explorer\\Main\\FeatureControl\\FEATURE_BROWSER_EMULATION\\", true);
+				RegistryKey embeddedOptionsCu = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\Microsoft\\Internet Explorer\\Main\\FeatureControl\\FEATURE_BROWSER_EMULATION\\");
 				if (embeddedOptionsLm != null)
 				{
 					// Check available browser versions

@@ -376,7 +376,7 @@ namespace UninstallFeedback
             int bufferSize = 4096; // Should be large enough for any call
             byte[] buffer = new byte[bufferSize];
             MWReqGetResponse(buffer, bufferSize);
-            String response = Encoding.ASCII.GetString(buffer);
+            String response = Encoding.ASCII.GetString(buffer).TrimEnd('\0');
             if ((response.Length > 0) && !String.IsNullOrEmpty(response))
             {
               sendSuccess = true;
