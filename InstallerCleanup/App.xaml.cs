@@ -38,7 +38,7 @@ namespace InstallerCleanup
 		/// <param name="lpFile">String buffer that specifies the file on which to perform the operation.</param>
 		/// <param name="lpParameters">String buffer that specifies parameters to be passed to the application.</param>
 		/// <param name="lpDirectory">String buffer that specifies the default directory.</param>
-		/// <param name="nShowCmd">Member of the Enumerated type ShowCommands that specifies how an application PInvokeis to be displayed.</param>
+		/// <param name="nShowCmd">Member of the Enumerated type ShowCommands that specifies how an application is to be displayed.</param>
 		/// <returns>Instance handle.</returns>
 		[DllImport("shell32.dll")]
 		private static extern IntPtr ShellExecute(IntPtr hwnd, string lpOperation, string lpFile, string lpParameters, string lpDirectory, ShowCommands nShowCmd);
@@ -380,10 +380,10 @@ namespace InstallerCleanup
 						if (shortcut.IndexOf("MailWasher", StringComparison.OrdinalIgnoreCase) > 0)
 						{
 							// try to unpin it
-							var result2 = ShellExecute(IntPtr.Zero, "taskbarunpin", shortcut, null, null, ShowCommands.SW_HIDE);
+							var unpinResult = ShellExecute(IntPtr.Zero, "taskbarunpin", shortcut, null, null, ShowCommands.SW_HIDE);
 
 							// check the unpin was successful
-							if (result2.ToInt32() > 32)
+							if (unpinResult.ToInt32() > 32)
 							{
 								result = true;
 							}
@@ -419,7 +419,7 @@ namespace InstallerCleanup
 			XmlDocument PinLanguageConstants = new XmlDocument();
 
 			// string to translate 'Pin to taskbar'.
-			string highlightedText = "";
+			string verbText = "";
 
 			try
 			{
@@ -437,10 +437,10 @@ namespace InstallerCleanup
 							if (childNode is XmlElement)
 							{
 								XmlElement item = (XmlElement)childNode;
-								highlightedText = item.GetAttribute("Value");
-								if (!string.IsNullOrEmpty(highlightedText))
+								verbText = item.GetAttribute("Value");
+								if (!string.IsNullOrEmpty(verbText))
 								{
-									verbList.Add(highlightedText);
+									verbList.Add(verbText);
 								}
 							}
 						}
@@ -455,7 +455,7 @@ namespace InstallerCleanup
 
 						Shell32.FolderItem itemMW = dir.ParseName("MailWasherPro.exe");
 
-						bool pinendToTaskbar = false;
+						bool pinnedToTaskbar = false;
 						if (itemMW.Verbs().Count > 0)
 						{
 							foreach (Shell32.FolderItemVerb verb in itemMW.Verbs())
@@ -473,13 +473,13 @@ namespace InstallerCleanup
 									if (itemText.ToLower().Equals(englishText.ToLower()))
 									{
 										verb.DoIt();
-										pinendToTaskbar = true;
+										pinnedToTaskbar = true;
 										result = true;
 										break;
 									}
 								}
 
-								if (pinendToTaskbar)
+								if (pinnedToTaskbar)
 								{
 									break;
 								}
@@ -491,20 +491,18 @@ namespace InstallerCleanup
 				// if pinning failed, remove the stale quick launch shortcut to avoid pinning an invalid shortcut.
 				if (!result)
 				{
-					string unpinnedFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + Path.DirectorySeparatorChar + @"Microsoft\Internet Explorer\Quick Launch\User Pinned\TaskBar\";
+					string pinnedFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + Path.DirectorySeparatorChar + @"Microsoft\Internet Explorer\Quick Launch\User Pinned\TaskBar\";
 
 					// check the folder exists
-					logWritter.WriteLine(unpinnedFolder);
-					if (Directory.Exists(unpinnedFolder))
+					logWritter.WriteLine(pinnedFolder);
+					if (Directory.Exists(pinnedFolder))
 					{
-						string shortcut2 = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + Path.DirectorySeparatorChar + @"Microsoft\Internet Explorer\Quick Launch\";
+						string quickLaunchFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + Path.DirectorySeparatorChar + @"Microsoft\Internet Explorer\Quick Launch\";
 
 						// delete the shortcut from the current user's quick launch folder
-						var invalidShortcut = string.Empty;
-						if (File.Exists(unpinnedFolder + "MailWasher.lnk"))
+						if (File.Exists(pinnedFolder + "MailWasher.lnk"))
 						{
-							invalidShortcut = shortcut2 + "MailWasher.lnk";
-							File.Delete(invalidShortcut);
+							File.Delete(quickLaunchFolder + "MailWasher.lnk");
 						}
 					}
 				}
@@ -614,7 +612,7 @@ namespace InstallerCleanup
 									if (childChildNode is XmlElement && childChildNode.Name.Equals("IncomingServer"))
 									{
 										XmlElement item = (XmlElement)childChildNode;
-										var type = item.GetAttribute("Type").ToString();
+										var type = item.GetAttribute("Type");
 										if (!string.IsNullOrEmpty(type) && type.Equals("IMAP"))
 										{
 											isImap = true;
@@ -778,7 +776,7 @@ namespace InstallerCleanup
 
 				// 2. Give Users full rights over the custom user data folder, when the install creates it.
 				// All users may write the path file, so a folder that already exists keeps its own rights.
-				if (File.Exists(customUserDirectoryFile) == true)
+				if (File.Exists(customUserDirectoryFile))
 				{
 					try
 					{
@@ -790,10 +788,7 @@ namespace InstallerCleanup
 
 						if (mwpCustomUserAppDataDirectory != null && !Directory.Exists(mwpCustomUserAppDataDirectory))
 						{
-							if (!Directory.Exists(mwpCustomUserAppDataDirectory))
-							{
-								Directory.CreateDirectory(mwpCustomUserAppDataDirectory);
-							}
+							Directory.CreateDirectory(mwpCustomUserAppDataDirectory);
 
 							logWritter.WriteLine("Setting MailWasher custom data directory security permissions for users");
 							var dirInfo = new DirectoryInfo(mwpCustomUserAppDataDirectory);
@@ -855,7 +850,7 @@ namespace InstallerCleanup
 					StringBuilder startupPath = new StringBuilder(260);
 					SHGetSpecialFolderPath(IntPtr.Zero, startupPath, CSIDL_COMMON_STARTUP, false);
 					var shortcutPath = startupPath.ToString() + Path.DirectorySeparatorChar + ShortcutName;
-					var shortcut2 = Environment.GetFolderPath(Environment.SpecialFolder.Startup) + Path.DirectorySeparatorChar + ShortcutName;
+					var userShortcutPath = Environment.GetFolderPath(Environment.SpecialFolder.Startup) + Path.DirectorySeparatorChar + ShortcutName;
 
 					// Stored startup options
 					Dictionary<string, string> installOptions = GetStoredInstallOptions();
@@ -864,9 +859,9 @@ namespace InstallerCleanup
 					if (File.Exists(shortcutPath))
 					{
 						// load current user option
-						if (File.Exists(shortcut2))
+						if (File.Exists(userShortcutPath))
 						{
-							File.Delete(shortcut2);
+							File.Delete(userShortcutPath);
 						}
 
 						// move shortcut to current user's startup folder, if was user option
@@ -878,7 +873,7 @@ namespace InstallerCleanup
 
 						if (moveFile)
 						{
-							File.Move(shortcutPath, shortcut2);
+							File.Move(shortcutPath, userShortcutPath);
 						}
 						else
 						{
@@ -888,10 +883,10 @@ namespace InstallerCleanup
 					}
 
 					// remove old quickstart if left behind
-					shortcut2 = Environment.GetFolderPath(Environment.SpecialFolder.Startup) + Path.DirectorySeparatorChar + QuickstartName + ".lnk";
-					if (File.Exists(shortcut2))
+					userShortcutPath = Environment.GetFolderPath(Environment.SpecialFolder.Startup) + Path.DirectorySeparatorChar + QuickstartName + ".lnk";
+					if (File.Exists(userShortcutPath))
 					{
-						File.Delete(shortcut2);
+						File.Delete(userShortcutPath);
 					}
 				}
 				catch (Exception ex)
@@ -959,7 +954,7 @@ namespace InstallerCleanup
 			}
 
 			// Check if the new parameters are there
-			Dictionary<string, string> confingFile = new Dictionary<string, string>();
+			Dictionary<string, string> configValues = new Dictionary<string, string>();
 			using (var tRdr = new StreamReader(configFile))
 			{
 				var str = tRdr.ReadLine();
@@ -971,7 +966,7 @@ namespace InstallerCleanup
 						int i = str.IndexOf('=');
 						if (i > -1)
 						{
-							confingFile.Add(str.Substring(0, i), str.Substring(i + 1, str.Length - (i + 1)));
+							configValues.Add(str.Substring(0, i), str.Substring(i + 1, str.Length - (i + 1)));
 						}
 
 						str = tRdr.ReadLine();
@@ -980,21 +975,21 @@ namespace InstallerCleanup
 			}
 
 			// Modify the new file with user's settings
-			if (confingFile.ContainsKey("DownloadsFolder") && !string.IsNullOrEmpty(downloadPath))
+			if (configValues.ContainsKey("DownloadsFolder") && !string.IsNullOrEmpty(downloadPath))
 			{
-				confingFile["DownloadsFolder"] = downloadPath;
+				configValues["DownloadsFolder"] = downloadPath;
 			}
 
-			if (confingFile.ContainsKey("CheckFrequency") && !string.IsNullOrEmpty(checkFrequency))
+			if (configValues.ContainsKey("CheckFrequency") && !string.IsNullOrEmpty(checkFrequency))
 			{
-				confingFile["CheckFrequency"] = checkFrequency;
+				configValues["CheckFrequency"] = checkFrequency;
 			}
 
 			// Create/overwrite the new file
 			using (var strWrtr = new StreamWriter(configFile, false))
 			{
 				strWrtr.WriteLine("[General]");
-				foreach (var item in confingFile)
+				foreach (var item in configValues)
 				{
 					strWrtr.WriteLine(item.Key + "=" + item.Value);
 				}
@@ -1157,8 +1152,8 @@ namespace InstallerCleanup
 					logWritter.WriteLine("UpdateFirewallSettings: path \"" + path + "\"");
 
 					// Rule names
-					const string NET_FW_RULE_DENY_APP = "MailWasher In";
-					const string NET_FW_RULE_DENY_APP2 = "MailWasher Out";
+					const string IncomingRuleName = "MailWasher In";
+					const string OutgoingRuleName = "MailWasher Out";
 
 					// Type of the HNetCfg.FWRule com object
 					Type objFwRule = Type.GetTypeFromProgID("HNetCfg.FWRule", true);
@@ -1171,7 +1166,7 @@ namespace InstallerCleanup
 					iFwRuleIn.Enabled = true;
 					iFwRuleIn.InterfaceTypes = "All";
 					iFwRuleIn.ApplicationName = path;
-					iFwRuleIn.Name = NET_FW_RULE_DENY_APP;
+					iFwRuleIn.Name = IncomingRuleName;
 					logWritter.WriteLine("UpdateFirewallSettings: incoming rule created");
 
 					// Create a new Firewall Rule object.
@@ -1182,7 +1177,7 @@ namespace InstallerCleanup
 					iFwRuleOut.Enabled = true;
 					iFwRuleOut.InterfaceTypes = "All";
 					iFwRuleOut.ApplicationName = path;
-					iFwRuleOut.Name = NET_FW_RULE_DENY_APP2;
+					iFwRuleOut.Name = OutgoingRuleName;
 					logWritter.WriteLine("UpdateFirewallSettings: outgoing rule created");
 
 					// Retrieve the firewall profile currently in effect.
@@ -1190,9 +1185,9 @@ namespace InstallerCleanup
 					logWritter.WriteLine("UpdateFirewallSettings: firewall policy retrieved");
 
 					// delete old rule
-					fwPolicy2.Rules.Remove(NET_FW_RULE_DENY_APP);
+					fwPolicy2.Rules.Remove(IncomingRuleName);
 					logWritter.WriteLine("UpdateFirewallSettings: old incoming rule removed");
-					fwPolicy2.Rules.Remove(NET_FW_RULE_DENY_APP2);
+					fwPolicy2.Rules.Remove(OutgoingRuleName);
 					logWritter.WriteLine("UpdateFirewallSettings: old outgoing rule removed");
 
 					// Add a new Firewall rule.
