@@ -180,8 +180,8 @@ namespace UninstallFeedback
 			// Seconds and milliseconds are removed, e.g. 10:42:37.512 becomes 10:42:00.000, so the
 			// string stays the same within a minute. The date is formatted in the current culture.
 			now = now.Subtract(new TimeSpan(0, 0, 0, now.Second, now.Millisecond));
-			var block1 = Encoding.ASCII.GetBytes("ARGUMENT_SECRET_PLACEHOLDER" + now);
-			return Convert.ToBase64String(block1);
+			var argumentBytes = Encoding.ASCII.GetBytes("ARGUMENT_SECRET_PLACEHOLDER" + now);
+			return Convert.ToBase64String(argumentBytes);
 		}
 
 	}

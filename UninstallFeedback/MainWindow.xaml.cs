@@ -370,8 +370,8 @@ namespace UninstallFeedback
           MWReqSetEncoding("utf-8");
 
           // A result of -1 means the request failed, and no response is read.
-          int b = MWReqMakeRequest();
-          if (b != -1)
+          int requestResult = MWReqMakeRequest();
+          if (requestResult != -1)
           {
             int bufferSize = 4096; // Should be large enough for any call
             byte[] buffer = new byte[bufferSize];
