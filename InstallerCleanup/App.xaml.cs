@@ -1156,10 +1156,10 @@ namespace InstallerCleanup
 					const string OutgoingRuleName = "MailWasher Out";
 
 					// Type of the HNetCfg.FWRule com object
-					Type objFwRule = Type.GetTypeFromProgID("HNetCfg.FWRule", true);
+					Type fwRuleType = Type.GetTypeFromProgID("HNetCfg.FWRule", true);
 
 					// Create a new Firewall Rule object.
-					INetFwRule iFwRuleIn = (INetFwRule)Activator.CreateInstance(objFwRule);
+					INetFwRule iFwRuleIn = (INetFwRule)Activator.CreateInstance(fwRuleType);
 					iFwRuleIn.Action = NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
 					iFwRuleIn.Description = "MailWasher Firewall Incoming Rule.";
 					iFwRuleIn.Direction = NET_FW_RULE_DIRECTION_.NET_FW_RULE_DIR_IN;
@@ -1170,7 +1170,7 @@ namespace InstallerCleanup
 					logWritter.WriteLine("UpdateFirewallSettings: incoming rule created");
 
 					// Create a new Firewall Rule object.
-					INetFwRule iFwRuleOut = (INetFwRule)Activator.CreateInstance(objFwRule);
+					INetFwRule iFwRuleOut = (INetFwRule)Activator.CreateInstance(fwRuleType);
 					iFwRuleOut.Action = NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
 					iFwRuleOut.Description = "MailWasher Firewall Outgoing Rule.";
 					iFwRuleOut.Direction = NET_FW_RULE_DIRECTION_.NET_FW_RULE_DIR_OUT;
